@@ -11,6 +11,9 @@ using MelonLoader;
 using UnityEngine;
 using Il2CppSLZ.Marrow;
 
+[assembly: MelonInfo(typeof(CustomHolsters.Core), "Custom Holsters", "1.2.0", "Custom Holsters")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace CustomHolsters
 {
     /// <summary>
@@ -68,7 +71,7 @@ namespace CustomHolsters
             LayoutManager.FlushPendingSave();
             AvatarPreview.Destroy();
             HolsterApplier.ClearQueue();
-            HolsterRegistry.Clear(force: false);
+            HolsterRegistry.Clear(restore: false);
             AnchorResolver.Clear();
         }
 
@@ -147,6 +150,8 @@ namespace CustomHolsters
                 }
                 catch (Exception) { }
 
+                Animator animator = rig.avatar != null ? rig.avatar.GetComponentInChildren<Animator>(true) : null;
+                BodyFit.Measure(rig.avatar, animator != null ? animator.GetBoneTransform : null, AnchorResolver.AvatarScale, title);
                 LayoutManager.OnAvatarChanged(barcode, title);
                 ExtraHolsters.Sync();
                 HolsterApplier.OnLayoutReplaced();
@@ -219,20 +224,20 @@ namespace CustomHolsters
                 ScheduleSetup(false);
             }
 
-            // Only this per-frame call passes runFix true. The fixed and late calls pass false.
-            HolsterApplier.Tick(runFix: true);
+            // Only this per-frame call passes processQueue true. The fixed and late calls pass false.
+            HolsterApplier.Tick(processQueue: true);
             LayoutManager.Tick();
             HolsterMenu.Tick();
         }
 
         public override void OnFixedUpdate()
         {
-            HolsterApplier.Tick(runFix: false);
+            HolsterApplier.Tick(processQueue: false);
         }
 
         public override void OnLateUpdate()
         {
-            HolsterApplier.Tick(runFix: false);   // re-apply after the game laid the rig out
+            HolsterApplier.Tick(processQueue: false);   // re-apply after the game laid the rig out
             AvatarPreview.Tick();
         }
 

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CustomHolsters.Core;
+using static CustomHolsters.Core;
 using CustomHolsters.Holsters;
 using MelonLoader.Utils;
 using UnityEngine;

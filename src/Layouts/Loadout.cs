@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using CustomHolsters.Core;
+using static CustomHolsters.Core;
 using CustomHolsters.Holsters;
 using Il2CppSLZ.Marrow;
 using UnityEngine;

@@ -577,7 +577,7 @@ namespace CustomHolsters.Menu
             // An added holster keeps its own kind. A vanilla one becomes "LongGun" if it accepts
             // long guns, otherwise "Sidearm". The ammo pouch has already been rejected above.
             string kind = slot.IsExtra ? slot.ExtraKind
-                        : (slot.Accepts & SlotKind.LongGun) != 0 ? "LongGun" : "Sidearm";
+                        : (slot.Accepts & Il2CppSLZ.Marrow.SlotType.LongGun) != 0 ? "LongGun" : "Sidearm";
             AddExtra(kind, slot);
         }
 

@@ -522,7 +522,7 @@ namespace CustomHolsters.Preview
 
         private static void HolsterMenuNotify(string message)
         {
-            HolsterMenu.Notify(message, isWarning: true, duration: 2.5f);
+            HolsterMenu.Notify(message, warning: true, seconds: 2.5f);
         }
 
         // ------------------------------------------------------------ types

@@ -1,0 +1,61 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace CustomHolsters.Tests
+{
+    /// <summary>
+    /// Runs the console host in its own process, as a player would: a script of commands on its
+    /// input, a fresh UserData folder, and its whole output to read back.
+    /// </summary>
+    public sealed class Host
+    {
+        public string UserData { get; }
+        public string Output { get; private set; } = "";
+
+        public Host(string userData = null)
+        {
+            UserData = userData ?? Path.Combine(Path.GetTempPath(), "ch-test-" + Guid.NewGuid().ToString("N"));
+        }
+
+        public string Layouts => Path.Combine(UserData, "CustomHolsters", "Layouts");
+
+        /// <summary>Runs the script (one command a line) and returns the output.</summary>
+        public string Run(string script, params string[] args)
+        {
+            string dll = Path.Combine(AppContext.BaseDirectory, "CustomHolsters.Host.dll");
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            psi.ArgumentList.Add(dll);
+            psi.ArgumentList.Add("--userdata");
+            psi.ArgumentList.Add(UserData);
+            foreach (var a in args) psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi);
+            p.StandardInput.Write(script.Replace("\r", ""));
+            p.StandardInput.Close();
+            Output = p.StandardOutput.ReadToEnd();
+            Assert.True(p.WaitForExit(60000), "host did not end");
+            return Output;
+        }
+
+        /// <summary>The output after the echo of the last command that starts with this text.</summary>
+        public string After(string command)
+        {
+            int i = Output.LastIndexOf("> " + command, StringComparison.Ordinal);
+            Assert.True(i >= 0, "no command " + command + " in:\n" + Output);
+            return Output.Substring(i);
+        }
+
+        public string Layout(string name) => File.ReadAllText(Path.Combine(Layouts, name + ".json"));
+
+        /// <summary>A holster's world position from the last `holsters` listing.</summary>
+        public float[] Position(string id)
+        {
+            var m = Regex.Matches(Output, "^" + Regex.Escape(id) + " \"[^\"]*\" at \\(([-\\d.]+), ([-\\d.]+), ([-\\d.]+)\\)", RegexOptions.Multiline).LastOrDefault();
+            Assert.True(m != null, "holster " + id + " not listed in:\n" + Output);
+            return new[] { float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), float.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture) };
+        }
+    }
+}
