@@ -172,6 +172,8 @@ namespace MelonLoader
                 Console.WriteLine($"[MelonLoader] Loaded {info.Name} v{info.Version} by {info.Author}");
             }
             foreach (var mod in created) mod.OnInitializeMelon();
+            // The loader writes every preference once the mods have made theirs, and again at quit.
+            MelonPreferences.Save();
             foreach (var mod in created) mod.OnLateInitializeMelon();
         }
 
@@ -195,6 +197,7 @@ namespace MelonLoader
         public static void Quit()
         {
             foreach (var mod in MelonMod.RegisteredMelons) mod.OnApplicationQuit();
+            MelonPreferences.Save();
         }
     }
 }
