@@ -48,6 +48,14 @@ namespace CustomHolsters.Tests
             return Output.Substring(i);
         }
 
+        /// <summary>What the nth run (1-based; -1 the last) of this exact command printed.</summary>
+        public string Reply(string command, int nth = -1)
+        {
+            var replies = Output.Split("\n> ").Skip(1).Where(r => r.Split('\n')[0] == command).ToList();
+            Assert.True(replies.Count >= Math.Abs(nth), "no run " + nth + " of " + command + " in:\n" + Output);
+            return replies[nth > 0 ? nth - 1 : replies.Count + nth];
+        }
+
         public string Layout(string name) => File.ReadAllText(Path.Combine(Layouts, name + ".json"));
 
         /// <summary>A holster's world position from the last `holsters` listing.</summary>
