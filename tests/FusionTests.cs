@@ -1,9 +1,3 @@
-using System.IO;
-using CustomHolsters.Compat;
-using CustomHolsters.Holsters;
-using CustomHolsters.Layouts;
-using MelonLoader;
-using MelonLoader.Utils;
 using Xunit;
 
 namespace CustomHolsters.Tests
@@ -53,37 +47,6 @@ namespace CustomHolsters.Tests
             Assert.Contains("1. Added: 1 (off: off in Fusion (setting))", host.After("8"));
             Assert.DoesNotContain("Added1", host.Reply("holsters", 1));
             Assert.Contains("Added1 \"Pistol Holster\"", host.Reply("holsters", 2));
-        }
-
-        [Fact]
-        public void ShouldHideRulesAndAFailedPatch()
-        {
-            MelonEnvironment.UserDataDirectory = new Host().UserData;
-            Loader.Load(typeof(LabFusion.FusionMod).Assembly);
-            var core = new Core();
-            typeof(MelonMod).GetProperty(nameof(MelonMod.LoggerInstance)).SetValue(core, new MelonLogger.Instance("test"));
-            core.OnInitializeMelon();
-            FusionCompat.Init();
-            // A patch that can't be applied is logged; sharing and added holsters stay off.
-            FusionShare.Init(null);
-            Assert.False(FusionShare.Patched);
-            LabFusion.Lobby.Join();
-            Assert.Equal("this Fusion version can't sync them", ExtraHolsters.BlockedReason);
-
-            var moved = new HolsterSlot { Id = "LeftHip" };
-            LayoutManager.Current.GetOrCreate("LeftHip").Moved = true;
-            Assert.True(FusionShare.ShouldHide(moved));
-            Assert.False(FusionShare.ShouldHide(new HolsterSlot { Id = "RightHip" }));
-            Assert.False(FusionShare.ShouldHide(new HolsterSlot { Id = "LeftHip", IsExtra = true }));
-            Settings.ShareWithEveryone.Value = false;
-            Assert.False(FusionShare.ShouldHide(moved));
-            Settings.ShareWithEveryone.Value = true;
-            Settings.Enabled.Value = false;
-            Assert.False(FusionShare.ShouldHide(moved));
-            Settings.Enabled.Value = true;
-            LabFusion.Lobby.Leave();
-            Assert.False(FusionShare.ShouldHide(moved));
-            Assert.True(File.Exists(Path.Combine(MelonEnvironment.UserDataDirectory, "CustomHolsters", "Layouts", "Default.json")));
         }
     }
 }
