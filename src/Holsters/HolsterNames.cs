@@ -160,7 +160,7 @@ namespace CustomHolsters.Holsters
             for (int i = 0; i < trimmed.Length; i++)
             {
                 char c = trimmed[i];
-                if (char.IsControl(c) || c == '"' || c == '\\')
+                if ((char.IsControl(c) && !char.IsWhiteSpace(c)) || c == '"' || c == '\\')
                 {
                     continue;
                 }
