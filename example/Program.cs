@@ -156,7 +156,9 @@ namespace CustomHolsters.Host
                 string where = s.IsValid ? s.Target.position.ToString() : "(gone)";
                 string held = string.Join(", ", s.Receivers.Where(r => r != null && r._weaponHost != null)
                     .Select(r => r._weaponHost.name + " at " + r._weaponHost.transform.position));
-                Console.WriteLine($"{s.Id} \"{s.Name}\" at {where}" + (held.Length > 0 ? " holds " + held : ""));
+                string triggers = string.Join("/", s.Receivers.Where(r => r != null && r.GetComponent<SphereCollider>() != null)
+                    .Select(r => r.GetComponent<SphereCollider>().radius.ToString("0.000", Inv)));
+                Console.WriteLine($"{s.Id} \"{s.Name}\" at {where}" + (held.Length > 0 ? " holds " + held : "") + (triggers.Length > 0 ? " | trigger " + triggers : ""));
             }
         }
 

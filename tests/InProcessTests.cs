@@ -3,6 +3,7 @@ using CustomHolsters.Holsters;
 using CustomHolsters.Layouts;
 using MelonLoader;
 using MelonLoader.Utils;
+using UnityEngine;
 using Xunit;
 
 namespace CustomHolsters.Tests
@@ -65,6 +66,23 @@ namespace CustomHolsters.Tests
             var slot = HolsterRegistry.Find("RightHip");
             Assert.Equal("Named", slot.Name);
             Assert.False(LayoutManager.Current.Get("RightHip").Moved);
+        }
+
+        [Fact]
+        public void LocationNamesNumberRepeatsAndNeedCalibration()
+        {
+            Boot();
+            var twin = new HolsterSlot { Id = "Twin", Target = new GameObject("Twin").transform };
+            twin.Target.position = HolsterRegistry.Find("LeftHip").VanillaWorldPosition;
+            twin.CaptureVanilla();
+            HolsterRegistry.Slots.Add(twin);
+            HolsterRegistry.AssignLocationNames();
+            HolsterRegistry.Slots.Remove(twin);
+            Assert.Equal(("LeftHip2", "Left Hip 2"), (twin.Id, twin.DisplayName));
+
+            AnchorResolver.Clear();
+            Assert.Null(LocationNamer.Describe(twin.VanillaWorldPosition));
+            AnchorResolver.Calibrate(BoneLib.Player.RigManager);
         }
     }
 }
