@@ -17,11 +17,7 @@ namespace BoneLib
         public static Hand RightHand { get; set; }
     }
 
-    public class LevelInfo
-    {
-        public string title;
-        public string barcode;
-    }
+    public class LevelInfo { }
 
     public static class Hooking
     {
@@ -180,11 +176,8 @@ namespace BoneLib.Notifications
 
     public static class Notifier
     {
-        public static readonly List<Notification> Sent = new List<Notification>();
-
         public static void Send(Notification notification)
         {
-            Sent.Add(notification);
             Console.WriteLine($"[Popup{(notification.Type == NotificationType.Warning ? " !" : "")}] {notification.Message}");
         }
     }

@@ -1,8 +1,6 @@
 // Stand-in for Il2CppInterop: the managed wrapper base every game object derives from (with its
 // native pointer and casts) and the reference array the game's APIs hand out.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Threading;
 
 namespace Il2CppInterop.Runtime.InteropTypes
@@ -20,14 +18,12 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
-    public class Il2CppReferenceArray<T> : IEnumerable<T> where T : class
+    public class Il2CppReferenceArray<T> where T : class
     {
         private readonly T[] _items;
         public Il2CppReferenceArray(T[] items) { _items = items; }
         public int Length => _items.Length;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => new Il2CppReferenceArray<T>(items);
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }

@@ -20,7 +20,7 @@ namespace Il2CppSLZ.Marrow
         LongGunBack = 64
     }
 
-    public enum BodyRegion { SideLf, SideRt, BackLf, BackRt, BackCt, Chest }
+    public enum BodyRegion { SideLf, SideRt, BackLf, BackRt }
 
     public class Barcode { public string ID; }
     public class AvatarCrate { public string Title; }

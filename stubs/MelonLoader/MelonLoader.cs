@@ -86,7 +86,6 @@ namespace MelonLoader
 
     public class MelonPreferences_Entry<T>
     {
-        public string Identifier { get; internal set; }
         public T Value { get; set; }
     }
 
@@ -100,7 +99,7 @@ namespace MelonLoader
         /// <summary>A value already stored in the file wins over the default.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T defaultValue, string displayName = null, string description = null)
         {
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Value = defaultValue };
+            var entry = new MelonPreferences_Entry<T> { Value = defaultValue };
             try
             {
                 var stored = MelonPreferences.Stored?.GetSubTable(Identifier)?.GetValue(identifier);
@@ -182,7 +181,6 @@ namespace MelonLoader
         {
             UnityEngine.Time.deltaTime = FrameTime;
             UnityEngine.Time.realtimeSinceStartup += FrameTime;
-            UnityEngine.Time.frameCount++;
             foreach (var mod in MelonMod.RegisteredMelons) mod.OnFixedUpdate();
             foreach (var mod in MelonMod.RegisteredMelons) mod.OnUpdate();
             MelonCoroutines.Pump();

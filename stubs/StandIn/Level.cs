@@ -48,7 +48,7 @@ namespace StandIn
             Player.LeftHand = Child(controller.transform, "LeftHand", new Vector3(-0.25f, 0.95f, 0.25f)).gameObject.AddComponent<Hand>();
             Player.RightHand = Child(controller.transform, "RightHand", new Vector3(0.25f, 0.95f, 0.25f)).gameObject.AddComponent<Hand>();
             Rig = rig;
-            Hooking.FireLevelLoaded(new LevelInfo { title = "Stand-in Level", barcode = "StandIn.Level" });
+            Hooking.FireLevelLoaded(new LevelInfo());
         }
 
         /// <summary>Fires the unload hook first, then the scene's objects go.</summary>

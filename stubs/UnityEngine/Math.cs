@@ -22,9 +22,7 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 down => new Vector3(0, -1, 0);
         public static Vector3 right => new Vector3(1, 0, 0);
-        public static Vector3 left => new Vector3(-1, 0, 0);
         public static Vector3 forward => new Vector3(0, 0, 1);
-        public static Vector3 back => new Vector3(0, 0, -1);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
@@ -149,8 +147,6 @@ namespace UnityEngine
             float s2 = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
             return new Quaternion((m02 + m20) / s2, (m12 + m21) / s2, 0.25f * s2, (m10 - m01) / s2);
         }
-
-        public override string ToString() => eulerAngles.ToString();
     }
 
     public struct Color
@@ -167,11 +163,9 @@ namespace UnityEngine
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static float Abs(float v) => Math.Abs(v);
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
         public static float Round(float v) => (float)Math.Round(v, MidpointRounding.ToEven);
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static float Log(float v) => (float)Math.Log(v);
-        public static float Sign(float v) => v >= 0f ? 1f : -1f;
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static int CeilToInt(float v) => (int)Math.Ceiling(v);
         public static bool Approximately(float a, float b) =>

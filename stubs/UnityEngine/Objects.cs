@@ -113,7 +113,7 @@ namespace UnityEngine
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cylinder, Cube }
 
     public sealed class GameObject : Object
     {
@@ -135,7 +135,6 @@ namespace UnityEngine
             Roots.Add(this);
         }
 
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component, new()
@@ -261,9 +260,9 @@ namespace UnityEngine
         }
     }
 
-    public class Collider : Component { public bool isTrigger; public bool enabled = true; }
+    public class Collider : Component { public bool isTrigger; }
     public class SphereCollider : Collider { public float radius = 0.5f; }
-    public class BoxCollider : Collider { public Vector3 size = Vector3.one; }
+    public class BoxCollider : Collider { }
     public class Rigidbody : Component { public bool isKinematic; public bool useGravity = true; }
     public class Joint : Component { }
     public class ConfigurableJoint : Joint { }
@@ -354,7 +353,6 @@ namespace UnityEngine
     {
         public static float realtimeSinceStartup { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Application
