@@ -26,18 +26,21 @@ namespace CustomHolsters.Tests
         /// <summary>Runs the script (one command a line) and returns the output.</summary>
         public string Run(string script, params string[] args)
         {
-            string dll = Path.Combine(AppContext.BaseDirectory, "CustomHolsters.Host.dll");
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            psi.ArgumentList.Add(dll);
-            psi.ArgumentList.Add("--userdata");
-            psi.ArgumentList.Add(UserData);
-            foreach (var a in args) psi.ArgumentList.Add(a);
-            using var p = Process.Start(psi);
+            using var p = Start(args);
             p.StandardInput.Write(script.Replace("\r", ""));
             p.StandardInput.Close();
             Output = p.StandardOutput.ReadToEnd();
             Assert.True(p.WaitForExit(60000), "host did not end");
             return Output;
+        }
+
+        /// <summary>Starts the host on this UserData folder, its input and output redirected.</summary>
+        public Process Start(params string[] args)
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "CustomHolsters.Host.dll"), "--userdata", UserData }) psi.ArgumentList.Add(a);
+            foreach (var a in args) psi.ArgumentList.Add(a);
+            return Process.Start(psi);
         }
 
         /// <summary>The output after the echo of the last command that starts with this text.</summary>

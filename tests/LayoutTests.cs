@@ -134,9 +134,7 @@ namespace CustomHolsters.Tests
 
             public Live()
             {
-                var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-                foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "CustomHolsters.Host.dll"), "--userdata", Host.UserData }) psi.ArgumentList.Add(a);
-                _process = Process.Start(psi);
+                _process = Host.Start();
             }
 
             /// <summary>Sends the commands and waits until the host has run them.</summary>
