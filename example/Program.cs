@@ -156,8 +156,8 @@ namespace CustomHolsters.Host
                 string where = s.IsValid ? s.Target.position.ToString() : "(gone)";
                 string held = string.Join(", ", s.Receivers.Where(r => r != null && r._weaponHost != null)
                     .Select(r => r._weaponHost.name + " at " + r._weaponHost.transform.position));
-                string triggers = string.Join("/", s.Receivers.Where(r => r != null && r.GetComponent<SphereCollider>() != null)
-                    .Select(r => r.GetComponent<SphereCollider>().radius.ToString("0.000", Inv)));
+                string triggers = !s.IsValid ? "" : string.Join("/", s.Target.GetComponentsInChildren<SphereCollider>(true)
+                    .Where(c => c.isTrigger).Select(c => c.radius.ToString("0.000", Inv)));
                 Console.WriteLine($"{s.Id} \"{s.Name}\" at {where}" + (held.Length > 0 ? " holds " + held : "") + (triggers.Length > 0 ? " | trigger " + triggers : ""));
             }
         }

@@ -11,7 +11,7 @@ namespace CustomHolsters.Tests
             var host = new Host();
             host.Run("wait 1\nholsters\nitem RightBack\nitem RightBack\nitem RightBack\n");
             Assert.Contains("RightBack \"Right Back\" at (0.120, 1.360, -0.160) | trigger 0.120/0.120", host.Output);
-            Assert.Contains("AmmoPouch \"Ammo Pouch\" at (-0.100, 0.960, 0.130)\n", host.Output);
+            Assert.Contains("AmmoPouch \"Ammo Pouch\" at (-0.100, 0.960, 0.130) | trigger 0.120\n", host.Output);
             Assert.Contains("Gun 2 put into RightBack", host.Output);
             Assert.Contains("RightBack is full", host.Output);
         }
@@ -37,14 +37,15 @@ namespace CustomHolsters.Tests
         public void GrabRadiusIsHolsterTimesGlobalClampedAndReset()
         {
             var host = new Host();
-            host.Run("wait 1\n3\n15 = 1.5\nback\n10\n1 = 2\nholsters\n1 = 0.1\nback\n3\n15 = 0.1\nholsters\nback\n10\n8\nholsters\n");
+            host.Run("wait 1\n3\n15 = 1.5\n2\n15 = 2\nback\n10\n1 = 2\nholsters\n1 = 0.1\nback\n3\n15 = 0.1\nholsters\nback\n10\n8\nholsters\n");
             var l = Lists(host);
             Assert.Contains("LeftHip \"Left Hip\" at (-0.170, 0.950, 0.020) | trigger 0.360", l[1]);
             Assert.Contains("RightHip \"Right Hip\" at (0.170, 0.950, 0.020) | trigger 0.240", l[1]);
-            Assert.Contains("LeftHip \"Left Hip\" at (-0.170, 0.950, 0.020) | trigger 0.006", l[2]);
-            Assert.Contains("RightHip \"Right Hip\" at (0.170, 0.950, 0.020) | trigger 0.012", l[2]);
+            Assert.Contains("AmmoPouch \"Ammo Pouch\" at (-0.100, 0.960, 0.130) | trigger 0.480", l[1]);
+            Assert.Contains("AmmoPouch \"Ammo Pouch\" at (-0.100, 0.960, 0.130) | trigger 0.006", l[2]);
+            Assert.Contains("LeftHip \"Left Hip\" at (-0.170, 0.950, 0.020) | trigger 0.018", l[2]);
             Assert.Contains("[Popup] Grab radii reset", l[2]);
-            Assert.Contains("LeftHip \"Left Hip\" at (-0.170, 0.950, 0.020) | trigger 0.120", l[3]);
+            Assert.Contains("AmmoPouch \"Ammo Pouch\" at (-0.100, 0.960, 0.130) | trigger 0.120", l[3]);
             Assert.Contains("RightBack \"Right Back\" at (0.120, 1.360, -0.160) | trigger 0.120/0.120", l[3]);
         }
 

@@ -110,18 +110,27 @@ namespace CustomHolsters.Holsters
         public void CollectTriggers()
         {
             _triggers.Clear();
+            // A pouch has no receivers: its triggers sit under its target, with its InventoryAmmoReceiver.
+            if (IsAmmoPouch && Target != null)
+            {
+                CollectTriggers(Target);
+            }
             foreach (InventorySlotReceiver r in Receivers)
             {
-                if (r == null)
+                if (r != null)
                 {
-                    continue;
+                    CollectTriggers(r);
                 }
-                foreach (SphereCollider c in r.GetComponentsInChildren<SphereCollider>(true))
+            }
+        }
+
+        private void CollectTriggers(Component root)
+        {
+            foreach (SphereCollider c in root.GetComponentsInChildren<SphereCollider>(true))
+            {
+                if (c != null && c.isTrigger)
                 {
-                    if (c != null && c.isTrigger)
-                    {
-                        _triggers.Add(new KeyValuePair<SphereCollider, float>(c, c.radius));
-                    }
+                    _triggers.Add(new KeyValuePair<SphereCollider, float>(c, c.radius));
                 }
             }
         }

@@ -35,6 +35,7 @@ namespace StandIn
             AddReceiver(backRt, SlotType.WeaponSMG);
             var pouch = Child(physics.m_pelvis, "AmmoPouch", new Vector3(-0.10f, -0.02f, 0.13f));
             pouch.gameObject.AddComponent<InventoryAmmoReceiver>();
+            AddTrigger(pouch);
             physics.BodySlots.Add((pouch, pouch.localPosition));
 
             var controller = Child(rigObject.transform, "ControllerRig", Vector3.zero).gameObject.AddComponent<OpenControllerRig>();
@@ -135,7 +136,12 @@ namespace StandIn
         {
             var receiver = Child(container, "Receiver " + accepts, Vector3.zero);
             receiver.gameObject.AddComponent<InventorySlotReceiver>().slotType = accepts;
-            var trigger = receiver.gameObject.AddComponent<SphereCollider>();
+            AddTrigger(receiver);
+        }
+
+        private static void AddTrigger(Transform holder)
+        {
+            var trigger = holder.gameObject.AddComponent<SphereCollider>();
             trigger.isTrigger = true;
             trigger.radius = 0.12f;
         }
