@@ -71,7 +71,9 @@ namespace CustomHolsters.Host
                     Loader.RunFor(Number(w[1]));
                     break;
                 case "avatar":
-                    StandIn.Level.Rig.SwitchAvatar(StandIn.Level.CreateAvatar(string.Join(" ", w.Skip(1).Take(w.Length - 2)), Number(w[^1])));
+                    // An optional build factor follows the height when the last two words are numbers.
+                    int build = w.Length > 3 && float.TryParse(w[^2], NumberStyles.Float, Inv, out _) ? 1 : 0;
+                    StandIn.Level.Rig.SwitchAvatar(StandIn.Level.CreateAvatar(string.Join(" ", w.Skip(1).Take(w.Length - 2 - build)), Number(w[^(1 + build)]), build == 1 ? Number(w[^1]) : 1f));
                     break;
                 case "level":
                     StandIn.Level.Load();

@@ -18,11 +18,16 @@ namespace CustomHolsters.Tests
         [Fact]
         public void AvatarSwitchFitsMovedHolstersOrOnlyScalesThem()
         {
-            // Left Hip moved 2 cm out and 1 cm up on 1.76 m keeps that offset, scaled, on 2.1 m.
+            // Left Hip moved 2 cm out and 1 cm up on 1.76 m: on a 2.1 m avatar of 1.4 times the build
+            // the fit follows the wider hips; with fit off the offset is only scaled by height. The
+            // preview's marker follows the holster both times.
             var host = new Host();
-            host.Run("wait 1\n3\n9 -\n9 -\n10 +\navatar Tall 2.1\nwait 1\nholsters\nback\n6\n2\navatar Short 1.5\nwait 0.9\n");
-            Assert.Contains("[Popup] Fitted 1 holster to Tall (2.10 m)", host.After("avatar Tall"));
+            host.Run("wait 1\n3\n9 -\n9 -\n10 +\nback\n7\n1\navatar Heavy 2.1 1.4\nwait 1\nholsters\nscene\nback\n6\n2\nwait 0.5\nholsters\nscene\navatar Short 1.5\nwait 0.9\n");
+            Assert.Contains("[Popup] Fitted 1 holster to Heavy (2.10 m)", host.After("avatar Heavy"));
+            Assert.Contains("LeftHip \"Left Hip\" at (-0.302, 1.145, 0.032)", host.After("avatar Heavy"));
+            Assert.Contains("Marker LeftHip (0.086, 1.367, 0.641)", host.Reply("scene", 1));
             Assert.Equal(new[] { -0.227f, 1.145f, 0.024f }, host.Position("LeftHip"));
+            Assert.Contains("Marker LeftHip (0.065, 1.367, 0.643)", host.Reply("scene", 2));
             Assert.Contains("[Popup] Scaled 1 holster to Short (1.50 m)", host.After("avatar Short"));
         }
 

@@ -389,7 +389,6 @@ namespace CustomHolsters.Preview
         private static void UpdateMarkers()
         {
             HolsterLayout layout = LayoutManager.Current;
-            float scale = HolsterApplier.OffsetScale;
             // Size relative to the avatar so markers stay a readable constant size on the figure.
             float markerSize = 0.035f * (_avatarHeight / 1.76f);
 
@@ -412,9 +411,9 @@ namespace CustomHolsters.Preview
                 if (moved)
                 {
                     int a = (int)p.Anchor;
-                    // Same maths as the applied holster: the offset is scaled by OffsetScale and
-                    // rotated into the anchor frame.
-                    mp = _anchorPos[a] + _anchorRot[a] * (p.Position.ToVector3() * scale);
+                    // Same maths as the applied holster: the offset is mapped by the body fit,
+                    // scaled by OffsetScale and rotated into the anchor frame.
+                    mp = _anchorPos[a] + _anchorRot[a] * HolsterApplier.LocalOffset(p);
                     mr = _anchorRot[a] * Quaternion.Euler(p.Rotation.ToVector3());
                 }
                 else if (!_vanillaPos.TryGetValue(slot.Id, out mp) ||

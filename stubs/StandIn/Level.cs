@@ -64,10 +64,14 @@ namespace StandIn
             Rig = null;
         }
 
-        /// <summary>A humanoid of the given height, its bones and body ellipses in proportion to it.</summary>
-        public static Avatar CreateAvatar(string title, float height)
+        /// <summary>
+        /// A humanoid of the given height, its bones and body ellipses in proportion to it; the build
+        /// factor widens (above 1) or narrows the body ellipses on top of that.
+        /// </summary>
+        public static Avatar CreateAvatar(string title, float height, float build = 1f)
         {
-            float s = height / ReferenceHeight;
+            float s = height / ReferenceHeight * build;
+            float h = height / ReferenceHeight;
             var go = new GameObject("Avatar " + title);
             var avatar = go.AddComponent<Avatar>();
             avatar.height = height;
@@ -84,7 +88,7 @@ namespace StandIn
             avatar.calfEllipse = new Avatar.SoftEllipse(0.055f * s, 0.055f * s);
 
             var animator = go.AddComponent<Animator>();
-            void Bone(HumanBodyBones bone, float x, float y) => animator.Bones[bone] = Child(go.transform, bone.ToString(), new Vector3(x, y, 0f) * s);
+            void Bone(HumanBodyBones bone, float x, float y) => animator.Bones[bone] = Child(go.transform, bone.ToString(), new Vector3(x, y, 0f) * h);
             Bone(HumanBodyBones.Hips, 0f, 0.98f);
             Bone(HumanBodyBones.Spine, 0f, 1.08f);
             Bone(HumanBodyBones.Chest, 0f, 1.22f);
