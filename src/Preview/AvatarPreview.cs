@@ -28,6 +28,7 @@ namespace CustomHolsters.Preview
         private static readonly Color MovedColor = new Color(0.1f, 0.85f, 1.0f, 1f);      // cyan
         private static readonly Color VanillaColor = new Color(0.85f, 0.85f, 0.85f, 1f);  // grey
         private static readonly Color AmmoColor = new Color(1.0f, 0.5f, 0.15f, 1f);       // orange
+        private static readonly Color ExtraColor = new Color(0.3f, 0.9f, 0.3f, 1f);       // green
         private static readonly Color DiscColor = new Color(0.15f, 0.17f, 0.2f, 1f);
 
         /// <summary>Meshes baked out of the game's skinned renderers, destroyed with the preview.</summary>
@@ -432,13 +433,14 @@ namespace CustomHolsters.Preview
                 m.Root.transform.localScale = Vector3.one * markerSize * (selected ? 1.7f : 1f);
 
                 Color c = selected ? SelectedColor
+                    : slot.IsExtra ? ExtraColor
                     : moved ? MovedColor
                     : slot.IsAmmoPouch ? AmmoColor
                     : VanillaColor;
 
                 // The colour key avoids reassigning the material every frame; it starts at -1 so
                 // the first pass always sets it.
-                int key = selected ? 0 : moved ? 1 : slot.IsAmmoPouch ? 2 : 3;
+                int key = selected ? 0 : slot.IsExtra ? 4 : moved ? 1 : slot.IsAmmoPouch ? 2 : 3;
                 if (m.ColorKey != key)
                 {
                     m.ColorKey = key;
