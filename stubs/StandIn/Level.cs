@@ -70,8 +70,8 @@ namespace StandIn
         /// </summary>
         public static Avatar CreateAvatar(string title, float height, float build = 1f)
         {
-            float s = height / ReferenceHeight * build;
             float h = height / ReferenceHeight;
+            float s = h * build;
             var go = new GameObject("Avatar " + title);
             var avatar = go.AddComponent<Avatar>();
             avatar.height = height;
