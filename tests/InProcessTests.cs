@@ -69,6 +69,17 @@ namespace CustomHolsters.Tests
         }
 
         [Fact]
+        public void DefaultAnchorIsATorsoAnchorEvenAtTheHead()
+        {
+            Boot();
+            AnchorResolver.TryGetFrame(BodyAnchor.Head, out var head, out _);
+            var slot = new HolsterSlot { Id = "AtHead", IsExtra = true, Target = new GameObject("AtHead").transform };
+            slot.Target.position = head;
+            Assert.Equal(BodyAnchor.UpperChest, HolsterApplier.DefaultAnchorFor(slot));
+            Object.Destroy(slot.Target.gameObject);
+        }
+
+        [Fact]
         public void LocationNamesNumberRepeatsAndNeedCalibration()
         {
             Boot();

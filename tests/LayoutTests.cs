@@ -58,6 +58,15 @@ namespace CustomHolsters.Tests
         }
 
         [Fact]
+        public void DeleteTakesTheLayoutTheDialogNamedWhenAnAvatarSwitchChangedTheCurrent()
+        {
+            var host = new Host();
+            host.Run("wait 1\n8\n3 = A\n6\n13\navatar Other 1.76\nwait 1\nyes\n");
+            Assert.Contains("[Popup] Deleted 'A'\n== Layouts ==\n1. Active: Default (default)", host.Output.Replace("\r", ""));
+            Assert.Equal(new[] { "Default.json" }, Array.ConvertAll(Directory.GetFiles(host.Layouts), Path.GetFileName));
+        }
+
+        [Fact]
         public void OpenLayoutsFolderPrintsTheFileAddress()
         {
             var host = new Host();

@@ -352,6 +352,6 @@ public static class HolsterApplier
 
     private static readonly BodyAnchor[] TorsoAnchors =
     {
-        BodyAnchor.Hips, BodyAnchor.Spine, BodyAnchor.Chest, BodyAnchor.UpperChest, BodyAnchor.Head
+        BodyAnchor.Hips, BodyAnchor.Spine, BodyAnchor.Chest, BodyAnchor.UpperChest
     };
 }

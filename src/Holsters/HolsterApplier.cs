@@ -32,13 +32,12 @@ namespace CustomHolsters.Holsters
         /// <summary>
         /// Only these anchors are candidates when a holster gets its first anchor automatically.
         /// </summary>
-        private static readonly BodyAnchor[] TorsoAnchors = new BodyAnchor[5]
+        private static readonly BodyAnchor[] TorsoAnchors = new BodyAnchor[4]
         {
             BodyAnchor.Hips,
             BodyAnchor.Spine,
             BodyAnchor.Chest,
-            BodyAnchor.UpperChest,
-            BodyAnchor.Head
+            BodyAnchor.UpperChest
         };
 
         /// <summary>

@@ -172,12 +172,17 @@ public static class LayoutManager
         return name;
     }
 
-    public static void DeleteCurrent()
+    /// <summary>
+    /// Deletes the current layout, or the named one when it is no longer current (the current
+    /// layout changed while a confirmation was open); the current layout then stays.
+    /// </summary>
+    public static void DeleteCurrent(string name = null)
     {
         // The pending save is cancelled first. Otherwise the flush inside Load below would write
         // the deleted layout back to disk.
-        _saveAt = -1f;
-        var name = Current.Name;
+        bool current = name == null || name == Current.Name;
+        if (current) _saveAt = -1f;
+        name ??= Current.Name;
         try
         {
             if (File.Exists(PathFor(name))) File.Delete(PathFor(name));
@@ -197,11 +202,11 @@ public static class LayoutManager
         var fallback = Settings.DefaultLayout.Value;
         // If the default is the deleted layout or fails to load, the first remaining layout (by
         // name) is loaded. If there is none, a new "Default" is created, and the setting is then
-        // pointed at whatever is now current.
-        if (fallback == name || !Load(fallback))
+        // pointed at whatever is now current. Deleting a layout that isn't current loads nothing.
+        if (fallback == name || (current && !Load(fallback)))
         {
             var remaining = ListLayouts();
-            if (remaining.Count == 0 || !Load(remaining[0]))
+            if (current && (remaining.Count == 0 || !Load(remaining[0])))
                 CreateNew("Default");
             Settings.DefaultLayout.Value = Current.Name;
             Settings.Save();
@@ -335,11 +340,12 @@ public static class LayoutManager
     public static string UniqueName(string name)
     {
         // A name that is taken gets " 2" to " 999" appended, so "Spy" becomes "Spy 2" when
-        // Spy.json exists.
+        // Spy.json exists. A long name is cut first, so the candidate fits in 48 characters.
         if (!Exists(name)) return name;
         for (int i = 2; i < 1000; i++)
         {
-            var candidate = $"{name} {i}";
+            var suffix = $" {i}";
+            var candidate = name.Substring(0, Math.Min(name.Length, 48 - suffix.Length)) + suffix;
             if (!Exists(candidate)) return candidate;
         }
 

@@ -291,12 +291,12 @@ namespace CustomHolsters.Menu
             _layouts.CreateFunction("Delete This Layout", Danger, () =>
             {
                 string doomed = LayoutManager.Current.Name;
-                // The name is captured before the dialog, so the message names the layout chosen
-                // even if the current layout changes while the dialog is open.
+                // The name is captured before the dialog, so the layout chosen is the one deleted
+                // and named even if the current layout changes while the dialog is open.
                 BoneLib.BoneMenu.Menu.DisplayDialog("Delete layout?", "Delete '" + doomed + "'? This can't be undone.", null,
                     () =>
                     {
-                        LayoutManager.DeleteCurrent();
+                        LayoutManager.DeleteCurrent(doomed);
                         Notify("Deleted '" + doomed + "'", false);
                     }, null);
             });

@@ -443,7 +443,7 @@ namespace CustomHolsters.Menu
             {
                 string name = LayoutManager.Current.Name;
                 BoneLib.BoneMenu.Menu.DisplayDialog("Delete layout?", "Delete '" + name + "'? This can't be undone.", null,
-                    () => { LayoutManager.DeleteCurrent(); Notify("Deleted '" + name + "'", false); }, null);
+                    () => { LayoutManager.DeleteCurrent(name); Notify("Deleted '" + name + "'", false); }, null);
             });
             _layouts.CreateFunction("Open Layouts Folder (desktop)", Muted, () =>
             {

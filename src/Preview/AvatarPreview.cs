@@ -226,7 +226,7 @@ namespace CustomHolsters.Preview
                 UpdateMarkers();
                 UpdateLiveGizmo();
             }
-            catch (System.Exception) { Destroy(); }
+            catch (System.Exception ex) { Core.Log.Error($"Avatar preview update failed: {ex}"); Destroy(); }
         }
 
         // ------------------------------------------------------------ build
