@@ -3,7 +3,7 @@ using Xunit;
 
 namespace CustomHolsters.Tests
 {
-    /// <summary>Issue 8: the body is measured on setup; fit, rebase, recalibrate and avatar bindings.</summary>
+    /// <summary>The body is measured on setup; fit, rebase, recalibrate and avatar bindings.</summary>
     public class FitTests
     {
         [Fact]

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace CustomHolsters.Tests
 {
-    /// <summary>Issue 7: sharing holsters through the Fusion stand-in's lobby.</summary>
+    /// <summary>Sharing holsters through the Fusion stand-in's lobby.</summary>
     public class FusionTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CustomHolsters.Tests
 {
-    /// <summary>Issue 9: the Layouts page, auto-save, and the layout rules under it.</summary>
+    /// <summary>The Layouts page, auto-save, and the layout rules under it.</summary>
     public class LayoutTests
     {
         // From the main page: Layouts is 8; on it 3 is the name, 4 Save, 5 Save As New, 6 New Vanilla,

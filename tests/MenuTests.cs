@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CustomHolsters.Tests
 {
-    /// <summary>Issue 9: the menu's rename page, editor, hand placement, preview, resets and settings migration.</summary>
+    /// <summary>The menu's rename page, editor, hand placement, preview, resets and settings migration.</summary>
     public class MenuTests
     {
         // Holster Editor (3 from the main page): 1 label, 2 previous, 3 next, 4 choose, 5 rename, 6 Now At,

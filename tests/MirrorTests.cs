@@ -3,7 +3,7 @@ using Xunit;
 
 namespace CustomHolsters.Tests
 {
-    /// <summary>Issue 6: mirroring a holster, copying one side to the other, flipping the layout.</summary>
+    /// <summary>Mirroring a holster, copying one side to the other, flipping the layout.</summary>
     public class MirrorTests
     {
         private static JsonElement Placement(Host host, string id) =>

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace CustomHolsters.Tests
 {
-    /// <summary>Issue 3: the holster model, run from the host as a player would.</summary>
+    /// <summary>The holster model, run from the host as a player would.</summary>
     public class ModelTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CustomHolsters.Tests
 {
-    /// <summary>Issue 4: holsters named by where they sit on the body.</summary>
+    /// <summary>Holsters named by where they sit on the body.</summary>
     public class NamingTests
     {
         [Fact]

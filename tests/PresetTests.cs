@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CustomHolsters.Tests
 {
-    /// <summary>Issue 5: Quick Place, pre-made loadouts and the added holsters' default spots.</summary>
+    /// <summary>Quick Place, pre-made loadouts and the added holsters' default spots.</summary>
     public class PresetTests
     {
         private static string Flat(string json) => Regex.Replace(json, @"\s", "");

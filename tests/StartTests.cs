@@ -3,7 +3,7 @@ using Xunit;
 
 namespace CustomHolsters.Tests
 {
-    /// <summary>Issue 2: the mod loads through the loader stand-in and sets up on a level load.</summary>
+    /// <summary>The mod loads through the loader stand-in and sets up on a level load.</summary>
     public class StartTests
     {
         [Fact]
