@@ -24,7 +24,7 @@ public static class BodyFit
     /// <summary>
     /// Fallback height, used until a measurement and whenever the avatar reports under 0.1 m.
     /// </summary>
-    public static float AvatarHeight { get; private set; } = 1.76f;
+    public static float AvatarHeight { get; private set; } = AnchorResolver.ReferenceHeight;
 
     // Body-fit applies only when the layout scales with the avatar and fits to the body,
     // and the body has been measured.
@@ -84,7 +84,7 @@ public static class BodyFit
         scale = UnityEngine.Mathf.Max(scale, 0.05f);
 
         var height = Read(() => avatar.height);
-        if (height < 0.1f) height = 1.76f;
+        if (height < 0.1f) height = AnchorResolver.ReferenceHeight;
         AvatarHeight = height;
 
         var hips = bone(UnityEngine.HumanBodyBones.Hips);

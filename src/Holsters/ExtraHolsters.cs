@@ -173,7 +173,7 @@ public static class ExtraHolsters
     public static void ApplyDefaultSpot(HolsterSlot slot)
     {
         // Without the preset, the slot stays at the template's pose.
-        var preset = Presets.Find(slot.ExtraKind == "LongGun" ? "Back Center" : "Front Belt");
+        var preset = Presets.Find(slot.ExtraKind == ExtraKinds.LongGun ? "Back Center" : "Front Belt");
         if (preset != null) Presets.Apply(slot, preset);
     }
 
@@ -211,7 +211,7 @@ public static class ExtraHolsters
             // For example, an empty long-gun slot scores 5 and an empty SMG-only slot scores 3. A
             // pistol-only slot scores 4, and one that takes pistols among other types scores 1.
             // With the strict > below, ties keep the first slot found.
-            int score = kind == "LongGun"
+            int score = kind == ExtraKinds.LongGun
                 ? ((accepts & Il2CppSLZ.Marrow.SlotType.WeaponLongGun) != 0 ? 4
                   : (accepts & Il2CppSLZ.Marrow.SlotType.WeaponSMG) != 0 ? 2 : 0)
                 : accepts == Il2CppSLZ.Marrow.SlotType.WeaponPistol ? 4

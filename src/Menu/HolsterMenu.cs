@@ -234,8 +234,7 @@ namespace CustomHolsters.Menu
         {
             _renameLabel = _rename.CreateFunction("Renaming: -", Gold, () => { });
             var textbox = _rename.CreateString("Type A Name", Soft, "", v => _pendingHolsterName = v ?? "");
-            // The 28 appears only in this tooltip text.
-            textbox.ElementTooltip = "Type a name, then press Apply Typed Name. Max " + 28 + " characters.";
+            textbox.ElementTooltip = "Type a name, then press Apply Typed Name. Max " + HolsterNames.MaxLength + " characters.";
             _rename.CreateFunction("Apply Typed Name", Good, () =>
             {
                 // Blank input is refused here. "Use Automatic Name" is the way to clear a name.
@@ -257,9 +256,9 @@ namespace CustomHolsters.Menu
         private static void BuildExtras()
         {
             _extrasLabel = _extras.CreateFunction("Added: 0", Muted, () => RefreshExtras());
-            var pistol = _extras.CreateFunction("Add Pistol Holster", Good, () => AddExtra("Sidearm", null));
+            var pistol = _extras.CreateFunction("Add Pistol Holster", Good, () => AddExtra(ExtraKinds.Sidearm, null));
             pistol.ElementTooltip = "A new pistol holster with the hip holster model. It appears at your front belt; move it in the Holster Editor.";
-            var rifle = _extras.CreateFunction("Add Any-Gun Holster", Good, () => AddExtra("LongGun", null));
+            var rifle = _extras.CreateFunction("Add Any-Gun Holster", Good, () => AddExtra(ExtraKinds.LongGun, null));
             rifle.ElementTooltip = "Takes rifles, shotguns and pistols, like the back slots. It appears on your back; move it in the Holster Editor.";
             var dup = _extras.CreateFunction("Duplicate Selected Holster", Accent, DuplicateSelected);
             dup.ElementTooltip = "Adds a new holster of the same type next to the one selected in the Holster Editor.";
@@ -577,7 +576,7 @@ namespace CustomHolsters.Menu
             // An added holster keeps its own kind. A vanilla one becomes "LongGun" if it accepts
             // long guns, otherwise "Sidearm". The ammo pouch has already been rejected above.
             string kind = slot.IsExtra ? slot.ExtraKind
-                        : (slot.Accepts & Il2CppSLZ.Marrow.SlotType.LongGun) != 0 ? "LongGun" : "Sidearm";
+                        : (slot.Accepts & Il2CppSLZ.Marrow.SlotType.LongGun) != 0 ? ExtraKinds.LongGun : ExtraKinds.Sidearm;
             AddExtra(kind, slot);
         }
 

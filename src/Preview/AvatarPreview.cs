@@ -45,7 +45,7 @@ namespace CustomHolsters.Preview
         /// Fallback standing height in metres, used when the avatar reports 0.1 m or less; sizes
         /// below are scaled relative to it.
         /// </summary>
-        private static float _avatarHeight = 1.76f;
+        private static float _avatarHeight = AnchorResolver.ReferenceHeight;
         private static float _modelScale = 1f;
 
         private static float _yaw;
@@ -108,7 +108,7 @@ namespace CustomHolsters.Preview
             {
                 Transform src = avatar.transform;
                 // A height of 0.1 m or less is treated as unknown.
-                _avatarHeight = avatar.height > 0.1f ? avatar.height : 1.76f;
+                _avatarHeight = avatar.height > 0.1f ? avatar.height : AnchorResolver.ReferenceHeight;
 
                 _root = new GameObject("[Custom Holsters] Preview");
                 _turntable = new GameObject("Turntable").transform;
@@ -338,7 +338,7 @@ namespace CustomHolsters.Preview
             notch.transform.localPosition = new Vector3(0f, 0f, diameter * 0.5f);
             // Scaled to the avatar's height so the notch keeps the same size on the figure for any
             // avatar.
-            notch.transform.localScale = new Vector3(0.04f, 0.012f, 0.06f) * (_avatarHeight / 1.76f);
+            notch.transform.localScale = new Vector3(0.04f, 0.012f, 0.06f) * (_avatarHeight / AnchorResolver.ReferenceHeight);
             SetColor(notch.GetComponent<Renderer>(), SelectedColor);
         }
 
@@ -391,7 +391,7 @@ namespace CustomHolsters.Preview
         {
             HolsterLayout layout = LayoutManager.Current;
             // Size relative to the avatar so markers stay a readable constant size on the figure.
-            float markerSize = 0.035f * (_avatarHeight / 1.76f);
+            float markerSize = 0.035f * (_avatarHeight / AnchorResolver.ReferenceHeight);
 
             foreach (var slot in HolsterRegistry.Slots)
             {

@@ -55,7 +55,7 @@ namespace Il2CppSLZ.Marrow
         /// <summary>Moves the body joints and the holster containers to this avatar's proportions.</summary>
         public void SetBodySlot(Il2CppSLZ.VRMK.Avatar avatar)
         {
-            float s = avatar.height / 1.76f;
+            float s = avatar.height / StandIn.Level.ReferenceHeight;
             m_pelvis.localPosition = new Vector3(0f, 0.98f * s, 0f);
             m_chest.localPosition = new Vector3(0f, 1.30f * s, 0f);
             m_head.localPosition = new Vector3(0f, 1.64f * s, 0f);
@@ -114,7 +114,7 @@ namespace Il2CppSLZ.VRMK
             public SoftEllipse(float x, float z) { XRadius = x; ZRadius = z; }
         }
 
-        public float height = 1.76f;
+        public float height = StandIn.Level.ReferenceHeight;
         public float HipsEllipseX, HipsEllipseZ, HipsEllipseNegZ;
         public float WaistEllipseX, WaistEllipseZ, WaistEllipseNegZ;
         public float ChestEllipseX, ChestEllipseZ, ChestEllipseNegZ;
