@@ -145,15 +145,14 @@ namespace CustomHolsters.Menu
             _state.ElementTooltip = "Where this holster is right now. Normal Spot = where BONELAB puts it.";
 
             _anchors = _editor.CreatePage("Attach To (body part)", Accent, 0, false);
-            foreach (BodyAnchor anchor in (BodyAnchor[])Enum.GetValues(typeof(BodyAnchor)))
+            foreach (BodyAnchor anchor in Enum.GetValues(typeof(BodyAnchor)))
             {
-                BodyAnchor captured = anchor;
                 _anchors.CreateFunction(BodyAnchorUtil.Pretty(anchor), Soft, () =>
                 {
                     HolsterSlot slot = Selected;
                     if (slot != null)
                     {
-                        HolsterApplier.Reanchor(slot, captured);
+                        HolsterApplier.Reanchor(slot, anchor);
                         RefreshEditor();
                         // After an anchor is picked, the menu returns to the editor.
                         BoneLib.BoneMenu.Menu.OpenPage(_editor);
@@ -186,15 +185,14 @@ namespace CustomHolsters.Menu
                 foreach (HolsterPreset preset in Presets.All)
                 {
                     if (preset.Group != group) continue;
-                    HolsterPreset captured = preset;
                     page.CreateFunction(preset.Name, Soft, () =>
                     {
                         HolsterSlot slot = Selected;
                         if (slot != null)
                         {
-                            Presets.Apply(slot, captured);
+                            Presets.Apply(slot, preset);
                             RefreshEditor();
-                            Notify(slot.Name + " -> " + captured.Name, false);
+                            Notify(slot.Name + " -> " + preset.Name, false);
                         }
                     });
                 }
@@ -244,9 +242,8 @@ namespace CustomHolsters.Menu
             Page quick = _rename.CreatePage("Quick Names...", Soft, 0, true);
             foreach (string name in HolsterNames.QuickNames)
             {
-                string captured = name;
                 // After a quick name is picked, the menu goes back to the rename page.
-                quick.CreateFunction(captured, Soft, () => { RenameSelected(captured); BoneLib.BoneMenu.Menu.OpenPage(_rename); });
+                quick.CreateFunction(name, Soft, () => { RenameSelected(name); BoneLib.BoneMenu.Menu.OpenPage(_rename); });
             }
             var reset = _rename.CreateFunction("Use Automatic Name", Soft, () => RenameSelected(""));
             reset.ElementTooltip = "Removes the custom name. Vanilla holsters go back to their location name.";
@@ -297,13 +294,12 @@ namespace CustomHolsters.Menu
             note.ElementTooltip = "Your current layout is kept. Switch back any time from Layouts > Load Layout.";
             foreach (Loadout loadout in Loadouts.All)
             {
-                Loadout captured = loadout;
                 // For example, a loadout adding 2 holsters is labelled "Name (+2)".
-                string count = captured.AddedCount > 0 ? " (+" + captured.AddedCount + ")" : "";
-                var button = _loadouts.CreateFunction(captured.Name + count, Soft, () =>
-                    Confirm(captured.Name, captured.Description + " Creates a new layout; your current one is kept.",
-                        () => ApplyLoadout(captured)));
-                button.ElementTooltip = captured.Description;
+                string count = loadout.AddedCount > 0 ? " (+" + loadout.AddedCount + ")" : "";
+                var button = _loadouts.CreateFunction(loadout.Name + count, Soft, () =>
+                    Confirm(loadout.Name, loadout.Description + " Creates a new layout; your current one is kept.",
+                        () => ApplyLoadout(loadout)));
+                button.ElementTooltip = loadout.Description;
             }
         }
 
@@ -695,7 +691,7 @@ namespace CustomHolsters.Menu
                 {
                     Transform handTransform = hand.transform;
                     // Passes null when the setting is off, so the hand's rotation is not copied.
-                    Quaternion? rotation = Settings.CopyHandRotation.Value ? handTransform.rotation : (Quaternion?)null;
+                    Quaternion? rotation = Settings.CopyHandRotation.Value ? handTransform.rotation : null;
                     HolsterApplier.PlaceAt(captured, handTransform.position, rotation);
                     RefreshEditor();
                     Notify(captured.Name + " placed", false);
@@ -748,13 +744,12 @@ namespace CustomHolsters.Menu
             // The list is rebuilt from scratch each time. Invalid slots are left out, and the add
             // button always comes last.
             _choose.RemoveAll();
-            foreach (HolsterSlot other in HolsterRegistry.Slots)
+            foreach (HolsterSlot slot in HolsterRegistry.Slots)
             {
-                HolsterSlot captured = other;
-                if (!captured.IsValid) continue;
-                _choose.CreateFunction(HolsterNames.ListLabel(captured, 40), HolsterNames.ListColor(captured), () =>
+                if (!slot.IsValid) continue;
+                _choose.CreateFunction(HolsterNames.ListLabel(slot, 40), HolsterNames.ListColor(slot), () =>
                 {
-                    Select(captured);
+                    Select(slot);
                     BoneLib.BoneMenu.Menu.OpenPage(_editor);
                 });
             }
@@ -887,18 +882,17 @@ namespace CustomHolsters.Menu
             _load.RemoveAll();
             foreach (string layout in LayoutManager.ListLayouts())
             {
-                string captured = layout;
                 // The active layout is drawn in gold. A successful load rebuilds the list to move
                 // that highlight.
-                bool current = LayoutManager.Current != null && string.Equals(captured, LayoutManager.Current.Name, StringComparison.OrdinalIgnoreCase);
-                _load.CreateFunction(captured, current ? Gold : Soft, () =>
+                bool current = LayoutManager.Current != null && string.Equals(layout, LayoutManager.Current.Name, StringComparison.OrdinalIgnoreCase);
+                _load.CreateFunction(layout, current ? Gold : Soft, () =>
                 {
-                    if (LayoutManager.Load(captured, true))
+                    if (LayoutManager.Load(layout, true))
                     {
-                        Notify("Loaded '" + captured + "'", false);
+                        Notify("Loaded '" + layout + "'", false);
                         RebuildLoadList();
                     }
-                    else Notify("Couldn't load '" + captured + "'", true);
+                    else Notify("Couldn't load '" + layout + "'", true);
                 });
             }
         }
