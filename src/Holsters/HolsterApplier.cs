@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using CustomHolsters.Compat;
 using CustomHolsters.Layouts;
@@ -14,7 +15,7 @@ namespace CustomHolsters.Holsters
         /// Slot id to the realtime at which that slot's items are re-seated. Each edit overwrites
         /// the time, so re-seating happens 0.4 s after the last edit.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, float> _reseatAt = new System.Collections.Generic.Dictionary<string, float>();
+        private static readonly Dictionary<string, float> _reseatAt = new Dictionary<string, float>();
 
         /// <summary>
         /// Starts true so the first Tick applies grab radii.
@@ -32,7 +33,7 @@ namespace CustomHolsters.Holsters
         /// <summary>
         /// Only these anchors are candidates when a holster gets its first anchor automatically.
         /// </summary>
-        private static readonly BodyAnchor[] TorsoAnchors = new BodyAnchor[4]
+        private static readonly BodyAnchor[] TorsoAnchors = new BodyAnchor[]
         {
             BodyAnchor.Hips,
             BodyAnchor.Spine,
@@ -127,7 +128,7 @@ namespace CustomHolsters.Holsters
             p.Rotation = new Vec3(NormalizeEuler((inv * worldRot).eulerAngles));
             // Snapshot of the shape the offset was taken against, so a later shape change can be
             // mapped.
-            p.Fit = (BodyFit.FitActive ? BodyFit.Get(anchor)?.Clone() : null);
+            p.Fit = BodyFit.FitActive ? BodyFit.Get(anchor)?.Clone() : null;
             p.Moved = true;
             return true;
         }
@@ -221,7 +222,7 @@ namespace CustomHolsters.Holsters
         /// </summary>
         public static void GetCurrentWorldPose(HolsterSlot slot, out Vector3 position, out Quaternion rotation)
         {
-            HolsterPlacement lp = ((LayoutManager.Current != null) ? LayoutManager.Current.Get(slot.Id) : null);
+            HolsterPlacement lp = LayoutManager.Current != null ? LayoutManager.Current.Get(slot.Id) : null;
             if (lp == null || !lp.Moved || !TryComputeWorldPose(lp, out position, out rotation))
             {
                 if (!slot.IsExtra || !slot.IsValid)
@@ -242,13 +243,12 @@ namespace CustomHolsters.Holsters
         /// </summary>
         public static BodyAnchor DefaultAnchorFor(HolsterSlot slot)
         {
-            Vector3 pos = (slot.IsExtra ? slot.Target.position : slot.VanillaWorldPosition);
+            Vector3 pos = slot.IsExtra ? slot.Target.position : slot.VanillaWorldPosition;
             BodyAnchor best = BodyAnchor.Hips;
             float bestDist = float.MaxValue;
-            BodyAnchor[] torsoAnchors = TorsoAnchors;
-            foreach (BodyAnchor a in torsoAnchors)
+            foreach (BodyAnchor a in TorsoAnchors)
             {
-                if (AnchorResolver.TryGetFrame(a, out var origin, out var _))
+                if (AnchorResolver.TryGetFrame(a, out var origin, out _))
                 {
                     float d = (origin - pos).sqrMagnitude;
                     if (d < bestDist)
@@ -296,7 +296,7 @@ namespace CustomHolsters.Holsters
             HolsterPlacement p = LayoutManager.Current.GetOrCreate(slot.Id);
             // A moved holster keeps its anchor. Otherwise the anchor nearest the drop point is
             // used.
-            BodyAnchor anchor = (p.Moved ? p.Anchor : AnchorResolver.Nearest(worldPos));
+            BodyAnchor anchor = p.Moved ? p.Anchor : AnchorResolver.Nearest(worldPos);
             // A null rotation keeps the holster's current rotation.
             CaptureFromWorld(p, anchor, worldPos, worldRot ?? curRot);
             NotifyEdited(slot);
@@ -385,7 +385,7 @@ namespace CustomHolsters.Holsters
                     continue;
                 }
                 // When disabled, p is null, so every overridden slot goes back to vanilla.
-                HolsterPlacement p = (enabled ? layout.Get(slot.Id) : null);
+                HolsterPlacement p = enabled ? layout.Get(slot.Id) : null;
                 if (p != null && p.Moved && TryComputeWorldPose(p, out var pos, out var rot))
                 {
                     slot.Target.SetPositionAndRotation(pos, rot);
@@ -443,15 +443,15 @@ namespace CustomHolsters.Holsters
         /// Reused buffer. Due keys are collected first because removing from the dictionary while
         /// enumerating it throws.
         /// </summary>
-        private static readonly System.Collections.Generic.List<string> _due = new System.Collections.Generic.List<string>();
+        private static readonly List<string> _due = new List<string>();
 
         private static void ProcessReseatQueue()
         {
             float now = Time.realtimeSinceStartup;
             _due.Clear();
-            foreach (System.Collections.Generic.KeyValuePair<string, float> kv in _reseatAt)
+            foreach (KeyValuePair<string, float> kv in _reseatAt)
             {
-                if (!(now < kv.Value))
+                if (now >= kv.Value)
                 {
                     _due.Add(kv.Key);
                 }

@@ -79,12 +79,12 @@ namespace CustomHolsters.Holsters
                 }
                 // A blank name on an extra gives the kind's default name made unique, so an extra
                 // never ends up unnamed.
-                extra.Name = ((name.Length > 0) ? name : Unique(ExtraKinds.DefaultName(extra.Kind), slot));
+                extra.Name = name.Length > 0 ? name : Unique(ExtraKinds.DefaultName(extra.Kind), slot);
             }
             else
             {
                 HolsterPlacement p = layout.GetOrCreate(slot.Id);
-                p.Label = ((name.Length > 0) ? name : null);
+                p.Label = name.Length > 0 ? name : null;
             }
             LayoutManager.MarkEdited();
             return Resolve(slot);

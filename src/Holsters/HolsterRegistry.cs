@@ -137,7 +137,7 @@ namespace CustomHolsters.Holsters
                 slot.CollectTriggers();
             }
 
-            Core.Log.Msg("Found " + Slots.Count + " holsters: " + string.Join(", ", Slots.ConvertAll((HolsterSlot s) => s.Id)));
+            Core.Log.Msg("Found " + Slots.Count + " holsters: " + string.Join(", ", Slots.ConvertAll(s => s.Id)));
         }
 
         /// Assigns body-location IDs from each slot's vanilla world position,
@@ -157,22 +157,22 @@ namespace CustomHolsters.Holsters
                 {
                     continue;
                 }
-                string name = (s.IsAmmoPouch ? "Ammo Pouch" : LocationNamer.Describe(s.VanillaWorldPosition));
+                string name = s.IsAmmoPouch ? "Ammo Pouch" : LocationNamer.Describe(s.VanillaWorldPosition);
                 if (string.IsNullOrEmpty(name))
                 {
                     continue;
                 }
                 counts.TryGetValue(name, out int n);
-                n = (counts[name] = n + 1);
+                n = counts[name] = n + 1;
                 // Repeated names are numbered: "Left Hip", "Left Hip 2". The id is the display
                 // name without spaces, e.g. "LeftHip2".
-                s.Id = (s.DisplayName = ((n == 1) ? name : name + " " + n)).Replace(" ", "");
+                s.Id = (s.DisplayName = n == 1 ? name : name + " " + n).Replace(" ", "");
             }
             NamesAssigned = true;
             List<string> names = new List<string>();
-            foreach (HolsterSlot s2 in Slots)
+            foreach (HolsterSlot s in Slots)
             {
-                names.Add(s2.DisplayName);
+                names.Add(s.DisplayName);
             }
             Core.Log.Msg("Holster names: " + string.Join(", ", names));
         }
@@ -283,8 +283,8 @@ namespace CustomHolsters.Holsters
         private static HolsterSlot CreateSlot(Transform target, string baseId, Dictionary<string, int> idCounts, bool ammo)
         {
             idCounts.TryGetValue(baseId, out int n);
-            n = (idCounts[baseId] = n + 1);
-            string id = ((n == 1) ? baseId : baseId + "#" + n);
+            n = idCounts[baseId] = n + 1;
+            string id = n == 1 ? baseId : baseId + "#" + n;
             HolsterSlot slot = new HolsterSlot
             {
                 Id = id,
@@ -333,10 +333,9 @@ namespace CustomHolsters.Holsters
                 return "Holster";
             }
             StringBuilder sb = new StringBuilder();
-            string text = name;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < name.Length; i++)
             {
-                char c = text[i];
+                char c = name[i];
                 if (char.IsLetterOrDigit(c) || c == '_')
                 {
                     sb.Append(c);
