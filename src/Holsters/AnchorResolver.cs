@@ -118,7 +118,7 @@ public static class AnchorResolver
 
         // Humanoid bone lookup; every bone falls back to the rig joint or the avatar root so calibration
         // never leaves a binding empty even on exotic rigs.
-        Transform H(HumanBodyBones b)
+        Transform Bone(HumanBodyBones b)
         {
             // Without a humanoid animator every lookup yields null and the First chains fall
             // through to the physics rig joints or the root.
@@ -132,12 +132,12 @@ public static class AnchorResolver
 
         // Each bone falls back to the one below it, so a missing UpperChest binds to Chest, Spine
         // or Hips, and to the root as a last resort.
-        var hipsBone = First(H(HumanBodyBones.Hips), pelvis, _root);
-        var spineBone = First(H(HumanBodyBones.Spine), hipsBone);
-        var chestBone = First(H(HumanBodyBones.Chest), chest, spineBone);
-        var upperChestBone = First(H(HumanBodyBones.UpperChest), chestBone);
-        var neckBone = First(H(HumanBodyBones.Neck), upperChestBone);
-        var headBone = First(H(HumanBodyBones.Head), head, neckBone);
+        var hipsBone = First(Bone(HumanBodyBones.Hips), pelvis, _root);
+        var spineBone = First(Bone(HumanBodyBones.Spine), hipsBone);
+        var chestBone = First(Bone(HumanBodyBones.Chest), chest, spineBone);
+        var upperChestBone = First(Bone(HumanBodyBones.UpperChest), chestBone);
+        var neckBone = First(Bone(HumanBodyBones.Neck), upperChestBone);
+        var headBone = First(Bone(HumanBodyBones.Head), head, neckBone);
 
         // Captured once here, so every binding's Correction refers to the body yaw at calibration
         // time.
@@ -161,21 +161,21 @@ public static class AnchorResolver
             Set(BodyAnchor.HeadView, First(head, headBone), null, bodyRef);
         }
 
-        Set(BodyAnchor.LeftShoulder, First(H(HumanBodyBones.LeftShoulder), H(HumanBodyBones.LeftUpperArm), upperChestBone), null, bodyRef);
-        Set(BodyAnchor.RightShoulder, First(H(HumanBodyBones.RightShoulder), H(HumanBodyBones.RightUpperArm), upperChestBone), null, bodyRef);
+        Set(BodyAnchor.LeftShoulder, First(Bone(HumanBodyBones.LeftShoulder), Bone(HumanBodyBones.LeftUpperArm), upperChestBone), null, bodyRef);
+        Set(BodyAnchor.RightShoulder, First(Bone(HumanBodyBones.RightShoulder), Bone(HumanBodyBones.RightUpperArm), upperChestBone), null, bodyRef);
         // Arm anchors with a missing bone end fall back to the upper chest; leg anchors fall back
         // to the hips.
-        SetLimb(BodyAnchor.LeftUpperArm, H(HumanBodyBones.LeftUpperArm), H(HumanBodyBones.LeftLowerArm), upperChestBone, bodyRef);
-        SetLimb(BodyAnchor.RightUpperArm, H(HumanBodyBones.RightUpperArm), H(HumanBodyBones.RightLowerArm), upperChestBone, bodyRef);
-        SetLimb(BodyAnchor.LeftForearm, H(HumanBodyBones.LeftLowerArm), H(HumanBodyBones.LeftHand), upperChestBone, bodyRef);
-        SetLimb(BodyAnchor.RightForearm, H(HumanBodyBones.RightLowerArm), H(HumanBodyBones.RightHand), upperChestBone, bodyRef);
+        SetLimb(BodyAnchor.LeftUpperArm, Bone(HumanBodyBones.LeftUpperArm), Bone(HumanBodyBones.LeftLowerArm), upperChestBone, bodyRef);
+        SetLimb(BodyAnchor.RightUpperArm, Bone(HumanBodyBones.RightUpperArm), Bone(HumanBodyBones.RightLowerArm), upperChestBone, bodyRef);
+        SetLimb(BodyAnchor.LeftForearm, Bone(HumanBodyBones.LeftLowerArm), Bone(HumanBodyBones.LeftHand), upperChestBone, bodyRef);
+        SetLimb(BodyAnchor.RightForearm, Bone(HumanBodyBones.RightLowerArm), Bone(HumanBodyBones.RightHand), upperChestBone, bodyRef);
 
-        SetLimb(BodyAnchor.LeftThigh, H(HumanBodyBones.LeftUpperLeg), H(HumanBodyBones.LeftLowerLeg), hipsBone, bodyRef);
-        SetLimb(BodyAnchor.RightThigh, H(HumanBodyBones.RightUpperLeg), H(HumanBodyBones.RightLowerLeg), hipsBone, bodyRef);
-        SetLimb(BodyAnchor.LeftShin, H(HumanBodyBones.LeftLowerLeg), H(HumanBodyBones.LeftFoot), hipsBone, bodyRef);
-        SetLimb(BodyAnchor.RightShin, H(HumanBodyBones.RightLowerLeg), H(HumanBodyBones.RightFoot), hipsBone, bodyRef);
-        Set(BodyAnchor.LeftFoot, First(H(HumanBodyBones.LeftFoot), hipsBone), null, bodyRef);
-        Set(BodyAnchor.RightFoot, First(H(HumanBodyBones.RightFoot), hipsBone), null, bodyRef);
+        SetLimb(BodyAnchor.LeftThigh, Bone(HumanBodyBones.LeftUpperLeg), Bone(HumanBodyBones.LeftLowerLeg), hipsBone, bodyRef);
+        SetLimb(BodyAnchor.RightThigh, Bone(HumanBodyBones.RightUpperLeg), Bone(HumanBodyBones.RightLowerLeg), hipsBone, bodyRef);
+        SetLimb(BodyAnchor.LeftShin, Bone(HumanBodyBones.LeftLowerLeg), Bone(HumanBodyBones.LeftFoot), hipsBone, bodyRef);
+        SetLimb(BodyAnchor.RightShin, Bone(HumanBodyBones.RightLowerLeg), Bone(HumanBodyBones.RightFoot), hipsBone, bodyRef);
+        Set(BodyAnchor.LeftFoot, First(Bone(HumanBodyBones.LeftFoot), hipsBone), null, bodyRef);
+        Set(BodyAnchor.RightFoot, First(Bone(HumanBodyBones.RightFoot), hipsBone), null, bodyRef);
 
         // Set is bypassed because it skips null bones; _root is never null here since it falls
         // back to the rig transform.

@@ -39,7 +39,7 @@ namespace CustomHolsters.Menu
             _layoutLabel, _avatarLabel, _fusionLabel, _liveLabel;
 
         private static FloatElement _px, _py, _pz, _rx, _ry, _rz, _grab, _globalGrab, _previewSize;
-        private static BoolElement _enabled, _scaleWithAvatar, _fitToggle, _shareToggle, _extrasFusionA, _extrasFusionB, _previewToggle;
+        private static BoolElement _enabled, _scaleWithAvatar, _fitToggle, _shareToggle, _extrasPageFusionToggle, _fusionPageExtrasToggle, _previewToggle;
 
         private static int _selectedIndex = 0;
         private static int _countdownShown;
@@ -282,8 +282,8 @@ namespace CustomHolsters.Menu
                     OnHolstersChanged();
                 }));
 
-            _extrasFusionA = _extras.CreateBool("Work In Fusion Lobbies", Soft, Settings.ExtrasInFusion.Value, SetExtrasInFusion);
-            _extrasFusionA.ElementTooltip = "Keep added holsters in Fusion lobbies. Everyone, with or without the mod, sees what's in them.";
+            _extrasPageFusionToggle = _extras.CreateBool("Work In Fusion Lobbies", Soft, Settings.ExtrasInFusion.Value, SetExtrasInFusion);
+            _extrasPageFusionToggle.ElementTooltip = "Keep added holsters in Fusion lobbies. Everyone, with or without the mod, sees what's in them.";
             var note = _extras.CreateFunction("Added holsters are saved per layout", Muted, () => { });
             note.ElementTooltip = "Each layout has its own added holsters. They are copies of your avatar's real holsters, so they look and work the same.";
         }
@@ -367,8 +367,8 @@ namespace CustomHolsters.Menu
                 RefreshStatus();
             });
             _shareToggle.ElementTooltip = "Players WITHOUT Custom Holsters see the items in your moved holsters where you actually put them. Off: they see them at the vanilla spots.";
-            _extrasFusionB = _fusion.CreateBool("Added Holsters In Lobbies", Soft, Settings.ExtrasInFusion.Value, SetExtrasInFusion);
-            _extrasFusionB.ElementTooltip = "Keep added holsters in Fusion lobbies. Everyone sees what's in them.";
+            _fusionPageExtrasToggle = _fusion.CreateBool("Added Holsters In Lobbies", Soft, Settings.ExtrasInFusion.Value, SetExtrasInFusion);
+            _fusionPageExtrasToggle.ElementTooltip = "Keep added holsters in Fusion lobbies. Everyone sees what's in them.";
             _liveLabel = _fusion.CreateFunction("Sharing: -", Muted, () => RefreshStatus());
             _liveLabel.ElementTooltip = "How many holstered items your game is currently streaming to the lobby.";
             _fusion.CreateFunction("How Does This Work?", Muted, () =>
@@ -533,8 +533,8 @@ namespace CustomHolsters.Menu
             Settings.Save();
             // Two toggles on different pages show this one setting. Each is written only when it
             // differs, so the one that was pressed is left alone.
-            if (_extrasFusionA != null && _extrasFusionA.Value != v) _extrasFusionA.Value = v;
-            if (_extrasFusionB != null && _extrasFusionB.Value != v) _extrasFusionB.Value = v;
+            if (_extrasPageFusionToggle != null && _extrasPageFusionToggle.Value != v) _extrasPageFusionToggle.Value = v;
+            if (_fusionPageExtrasToggle != null && _fusionPageExtrasToggle.Value != v) _fusionPageExtrasToggle.Value = v;
             ExtraHolsters.Sync();
             RefreshExtras();
         }
